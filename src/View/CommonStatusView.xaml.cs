@@ -179,7 +179,7 @@ namespace DeviceManager.View
                 string _URL = string.Format("{0}://{1}:{2}", Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
                 HttpConnector.HttpDeviceInfo(
                     httpRequirType,
-                    _URL, "",
+                    _URL, strParam,
                     mainWindow.GetAccountID(deviceInfo),
                     mainWindow.GetAccountPass(deviceInfo),
                     HTTP_TYPE.POST,

@@ -110,8 +110,8 @@ namespace DeviceManager.View
 
                 SendMessage(deviceInfo.IPADDR, "Updating SystemDB.", false);
 
-                // Branch on vend[2]; only value 2 uploads the file and reboots and is the only
-                // branch that marks the device done.
+                // Branch on vend[2]; 0 and 1 log in and upload through HttpConnector, which marks
+                // the device done through OnDeviceStatus; 2 uploads the file and reboots here.
                 if(deviceInfo.mDeviceData.vend[2] == 0)
                 {
                     // Milliseconds since the Unix epoch; the cast truncates seconds first, so the
@@ -128,7 +128,7 @@ namespace DeviceManager.View
                     string strDeviceUri = string.Format("{0}://{1}:{2}", Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
 
                     HttpConnector.HttpDeviceInfo2(HTTP_GET_CGI.SET_SYSTEM_SETSYSTEMDATA_STEP1_LOGIN
-                        , strDeviceUri, ""
+                        , strDeviceUri, m_strfileFullName
                         , mainWindow.GetAccountID(deviceInfo), mainWindow.GetAccountPass(deviceInfo)
                         , HTTP_TYPE.POST
                         , json.ToString()
@@ -149,8 +149,8 @@ namespace DeviceManager.View
                     string strDeviceUri = string.Format("{0}://{1}:{2}", Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort);
 
                     HttpConnector.HttpDeviceInfo2(HTTP_GET_CGI.SET_NVR_SYSTEMDB_IMPORT_LOGIN
-                        , strDeviceUri, ""
-                        , mainWindow.GetAccountPass(deviceInfo), mainWindow.GetAccountPass(deviceInfo)
+                        , strDeviceUri, m_strfileFullName
+                        , mainWindow.GetAccountID(deviceInfo), mainWindow.GetAccountPass(deviceInfo)
                         , HTTP_TYPE.POST
                         , json.ToString()
                         , deviceInfo.strLoginISESSIONID

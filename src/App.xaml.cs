@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DeviceManager
+{
+    public partial class App : Application
+    {
+    }
+}
