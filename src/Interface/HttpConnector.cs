@@ -156,6 +156,7 @@ namespace DeviceManager.Interface
             string strRecvBuffer = "";
             bool bSuccess = false;
             string strNewSessionID = null;
+            bool bLogin = m_NextStep.ContainsKey(type);
             try
             {
                 HttpSenderModel sender = new HttpSenderModel
@@ -166,7 +167,7 @@ namespace DeviceManager.Interface
                     strPasswd = strPasswd,
                     httpType = httpType,
                     // A login carries the account in its body; every other path asks for digest.
-                    httpAuth = m_NextStep.ContainsKey(type) ? HTTP_AUTH.NONE : HTTP_AUTH.DIGEST,
+                    httpAuth = bLogin ? HTTP_AUTH.NONE : HTTP_AUTH.DIGEST,
                     httpConType = HTTP_CONTYPE.JSON,
                     nTimeOutTime = 10000,
                     strCookie = string.IsNullOrEmpty(strSessionID) ? null : "ISESSIONID=" + strSessionID
@@ -183,7 +184,7 @@ namespace DeviceManager.Interface
                 }
 
                 bSuccess = HttpInterfaceRun(sender, ref strRecvBuffer);
-                if (bSuccess && m_NextStep.ContainsKey(type))
+                if (bSuccess && bLogin)
                 {
                     strNewSessionID = (string)JObject.Parse(strRecvBuffer)["sessionid"];
                 }
@@ -194,7 +195,7 @@ namespace DeviceManager.Interface
                 bSuccess = false;
             }
 
-            if (bSuccess && m_NextStep.ContainsKey(type))
+            if (bSuccess && bLogin)
             {
                 HTTP_TYPE nextType = HTTP_TYPE.POST;
                 string strNextData = "";

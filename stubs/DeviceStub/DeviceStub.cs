@@ -78,6 +78,11 @@ public class DeviceStub : IDisposable
         await ctx.Response.WriteAsync(strBody);
     }
 
+    static Task<string> ReadBody(HttpRequest req)
+    {
+        return new StreamReader(req.Body).ReadToEndAsync();
+    }
+
     static string Md5(string strText)
     {
         return Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(strText))).ToLowerInvariant();
@@ -112,7 +117,7 @@ public class DeviceStub : IDisposable
 
         if (strPath == "cgi-bin/login.cgi" || strPath == "nvr/login")
         {
-            JsonNode login = JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync())?["login"];
+            JsonNode login = JsonNode.Parse(await ReadBody(req))?["login"];
             if ((string)login?["userid"] != m_strID || (string)login?["passwd"] != m_strPasswd)
             {
                 Act("login refused " + strPath);
@@ -149,16 +154,16 @@ public class DeviceStub : IDisposable
                 await Answer(ctx, 200, strLicenseTable);
                 return;
             case "PUT api/license":
-                strLicenseTable = JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync()).AsArray().ToJsonString();
+                strLicenseTable = JsonNode.Parse(await ReadBody(req)).AsArray().ToJsonString();
                 Act("licence table replaced");
                 return;
             case "POST api/license/validate":
-                JsonNode key = JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync())["key"];
+                JsonNode key = JsonNode.Parse(await ReadBody(req))["key"];
                 Act("licence validation refused " + key);
                 await Answer(ctx, 200, "{\"valid\": false}");
                 return;
             case "POST api/system/factorydefault":
-                JsonNode option = JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync());
+                JsonNode option = JsonNode.Parse(await ReadBody(req));
                 Act(string.Format("factory default {0} keep_network_db={1} keep_log={2}", strPath, option["keep_network_db"], option["keep_log"]));
                 return;
             case "GET cgi-bin/factorydefault.cgi":
@@ -184,7 +189,7 @@ public class DeviceStub : IDisposable
 
         if (bSettingPath && req.Method == "PUT")
         {
-            Settings[strPath] = await new StreamReader(req.Body).ReadToEndAsync();
+            Settings[strPath] = await ReadBody(req);
             Act("setting " + strPath + " = " + Settings[strPath]);
         }
         else if (bSettingPath && req.Method == "GET")
