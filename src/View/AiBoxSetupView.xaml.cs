@@ -86,7 +86,15 @@ namespace DeviceManager.View
                 return;
             }
 
-            arrDeviceInfo = PasingLicense(strRecvBuffer);
+            try
+            {
+                arrDeviceInfo = PasingLicense(strRecvBuffer);
+            }
+            catch (Exception e)
+            {
+                mainWindow.LogView(LOGLEVEL.ERROR, "License", m_selectedDeviceinfo.IPADDR, e.Message);
+                return;
+            }
             LV_LicenseList.ItemsSource = arrDeviceInfo;
         }
 
@@ -174,6 +182,7 @@ namespace DeviceManager.View
                     if(array.Length != 5)
                     {
                         MessageBox.Show("This is not a License file.");
+                        sr.Close();
                         return;
                     }
                     else
@@ -216,6 +225,12 @@ namespace DeviceManager.View
                 return;
             }
 
+            if (m_selectedDeviceinfo == null)
+            {
+                MessageBox.Show("No item selected.");
+                return;
+            }
+
             string strMacaddr = m_selectedDeviceinfo.MACADDR;
             strMacaddr = strMacaddr.Replace(":", "").ToLower();
             if (!m_LicenseList.ContainsKey(strMacaddr))
@@ -224,7 +239,21 @@ namespace DeviceManager.View
                 return;
             }
 
-            LicenseInput(m_selectedDeviceinfo, m_LicenseList[strMacaddr]);
+            // On a worker thread, as in the multi-device apply, so a slow device does not freeze
+            // the window; an error is logged instead of ending the program.
+            LIST_DEVICEINFO deviceInfo = m_selectedDeviceinfo;
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    LicenseInput(deviceInfo, m_LicenseList[strMacaddr]);
+                }
+                catch (Exception ex)
+                {
+                    mainWindow.LogView(LOGLEVEL.ERROR, "License", deviceInfo.IPADDR, ex.Message);
+                }
+            });
+            thread.Start();
 
         }
 
@@ -245,7 +274,8 @@ namespace DeviceManager.View
             }
             
             // Devices without an entry in the file are skipped silently; each matching one is
-            // handled on its own thread without any limit on concurrency.
+            // handled on its own thread without any limit on concurrency; a device's error is
+            // logged instead of ending the program.
             foreach (LIST_DEVICEINFO deviceInfo in deviceInfoList)
             {
 
@@ -253,7 +283,17 @@ namespace DeviceManager.View
                 strMacaddr = strMacaddr.Replace(":", "").ToLower();
                 if (m_LicenseList.ContainsKey(strMacaddr))
                 {
-                    Thread thread = new Thread(() => { LicenseInput(deviceInfo, m_LicenseList[strMacaddr]); });
+                    Thread thread = new Thread(() =>
+                    {
+                        try
+                        {
+                            LicenseInput(deviceInfo, m_LicenseList[strMacaddr]);
+                        }
+                        catch (Exception ex)
+                        {
+                            mainWindow.LogView(LOGLEVEL.ERROR, "License", deviceInfo.IPADDR, ex.Message);
+                        }
+                    });
                     thread.Start();
 
                 }

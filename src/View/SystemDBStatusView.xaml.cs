@@ -99,7 +99,8 @@ namespace DeviceManager.View
 
         /// <summary>
         /// The semaphore is taken before any work and released in finally, so an early return or
-        /// exception still frees a slot for the next device.
+        /// exception still frees a slot for the next device; an exception, such as a missing file,
+        /// is shown in the device's row, which is marked done.
         /// </summary>
         public void SystemDBDeviceThreadRun(LIST_DEVICEINFO deviceInfo)
         {
@@ -220,6 +221,10 @@ namespace DeviceManager.View
                     // only after all threads join.
                     SendMessage(deviceInfo.IPADDR, "Skip - Updating SystemDB.", false);
                 }
+            }
+            catch (Exception e)
+            {
+                SendMessage(deviceInfo.IPADDR, e.Message, true);
             }
             finally
             {
