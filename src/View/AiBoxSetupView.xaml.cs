@@ -240,19 +240,9 @@ namespace DeviceManager.View
             }
 
             // On a worker thread, as in the multi-device apply, so a slow device does not freeze
-            // the window; an error is logged instead of ending the program.
+            // the window.
             LIST_DEVICEINFO deviceInfo = m_selectedDeviceinfo;
-            Thread thread = new Thread(() =>
-            {
-                try
-                {
-                    LicenseInput(deviceInfo, m_LicenseList[strMacaddr]);
-                }
-                catch (Exception ex)
-                {
-                    mainWindow.LogView(LOGLEVEL.ERROR, "License", deviceInfo.IPADDR, ex.Message);
-                }
-            });
+            Thread thread = new Thread(() => { LicenseInputThreadRun(deviceInfo, strMacaddr); });
             thread.Start();
 
         }
@@ -283,23 +273,29 @@ namespace DeviceManager.View
                 strMacaddr = strMacaddr.Replace(":", "").ToLower();
                 if (m_LicenseList.ContainsKey(strMacaddr))
                 {
-                    Thread thread = new Thread(() =>
-                    {
-                        try
-                        {
-                            LicenseInput(deviceInfo, m_LicenseList[strMacaddr]);
-                        }
-                        catch (Exception ex)
-                        {
-                            mainWindow.LogView(LOGLEVEL.ERROR, "License", deviceInfo.IPADDR, ex.Message);
-                        }
-                    });
+                    Thread thread = new Thread(() => { LicenseInputThreadRun(deviceInfo, strMacaddr); });
                     thread.Start();
 
                 }
 
             }
 
+        }
+
+        /// <summary>
+        /// The body of a licence apply thread: a device's error is logged instead of ending the
+        /// program.
+        /// </summary>
+        void LicenseInputThreadRun(LIST_DEVICEINFO deviceInfo, string strMacaddr)
+        {
+            try
+            {
+                LicenseInput(deviceInfo, m_LicenseList[strMacaddr]);
+            }
+            catch (Exception e)
+            {
+                mainWindow.LogView(LOGLEVEL.ERROR, "License", deviceInfo.IPADDR, e.Message);
+            }
         }
 
         /// <summary>
