@@ -195,13 +195,13 @@ namespace DeviceManager.View
                 // value falls back to a plain GET of the requested command.
                 if(deviceInfo.mDeviceData.vend[2] == 2)
                 {
-                    string resllt = "";
+                    string result = "";
                     string http_url = string.Format("{0}://{1}:{2}/{3}", Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(HTTP_GET_CGI.SET_AIBOX_SETUP_FACTORIDEFAULT));
                     // Built by hand with string.Format, so the doubled braces produce literal {
                     // and } in the output.
                     string http_sendBuffer = string.Format("{{\"keep_network_db\": {0}, \"keep_log\": {1}}}", m_FactoryDefault_ResetNetSet, m_FactoryDefault_RetsetStatic);
 
-                    // On failure, resllt holds the text to show. Either way the row is marked
+                    // On failure, result holds the text to show. Either way the row is marked
                     // done, so a failed device still counts toward enabling Confirm.
                     if (false == HttpConnector.HttpInterfaceRun(
                         new HttpSenderModel
@@ -216,9 +216,9 @@ namespace DeviceManager.View
                             httpConType =  HTTP_CONTYPE.JSON,
                             httpAuth = HTTP_AUTH.DIGEST,
                             strCookie = null
-                        }, ref resllt))
+                        }, ref result))
                     {
-                        SetStatus(deviceInfo.IPADDR, resllt, true);
+                        SetStatus(deviceInfo.IPADDR, result, true);
                     }
                     else
                     {
@@ -268,7 +268,7 @@ namespace DeviceManager.View
                 //reboot
                 if(deviceInfo.mDeviceData.vend[2] == 2)
                 {
-                    string resllt = "";
+                    string result = "";
                     // Same flow as the factory-default case, but as a GET with no body.
                     string http_url = string.Format("{0}://{1}:{2}/{3}", Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(HTTP_GET_CGI.SET_AIBOX_SETUP_REBOOT));
 
@@ -285,9 +285,9 @@ namespace DeviceManager.View
                             httpConType = HTTP_CONTYPE.JSON,
                             httpAuth = HTTP_AUTH.DIGEST,
                             strCookie = null
-                        }, ref resllt))
+                        }, ref result))
                     {
-                        SetStatus(deviceInfo.IPADDR, resllt, true);
+                        SetStatus(deviceInfo.IPADDR, result, true);
                     }
                     else
                     {
