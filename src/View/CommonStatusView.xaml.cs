@@ -28,8 +28,8 @@ namespace DeviceManager.View
         private List<DeviceData> arrDeviceList = new List<DeviceData>();
         private HTTP_GET_CGI httpRequirType;
         private SUBVIEW CurrentView = SUBVIEW.NONE;
-        private string m_FactoryDefault_ResetNetSet = "false";
-        private string m_FactoryDefault_RetsetStatic = "false";
+        private string m_FactoryDefault_KeepNetworkDB = "false";
+        private string m_FactoryDefault_KeepLog = "false";
         private string strParam = "";
         private MainWindow mainWindow;
 
@@ -136,10 +136,10 @@ namespace DeviceManager.View
         /// The two values are put directly into the JSON body as literals. They must be "true" or
         /// "false" as written, or the body is not valid JSON.
         /// </summary>
-        public void AIBoxFactiryDefaultOption(string FactoryDefault_ResetNetSet, string FactoryDefault_RetsetStatic)
+        public void AIBoxFactiryDefaultOption(string FactoryDefault_KeepNetworkDB, string FactoryDefault_KeepLog)
         {
-            this.m_FactoryDefault_ResetNetSet = FactoryDefault_ResetNetSet;
-            this.m_FactoryDefault_RetsetStatic = FactoryDefault_RetsetStatic;
+            this.m_FactoryDefault_KeepNetworkDB = FactoryDefault_KeepNetworkDB;
+            this.m_FactoryDefault_KeepLog = FactoryDefault_KeepLog;
         }
 
         public void SetConfirmButton(bool bEnable)
@@ -199,7 +199,7 @@ namespace DeviceManager.View
                     string http_url = string.Format("{0}://{1}:{2}/{3}", Define.GetHttpType(deviceInfo.nHttpType), deviceInfo.IPADDR, deviceInfo.HTTPPort, HttpConnector.GetHttpProtocol(HTTP_GET_CGI.SET_AIBOX_SETUP_FACTORIDEFAULT));
                     // Built by hand with string.Format, so the doubled braces produce literal {
                     // and } in the output.
-                    string http_sendBuffer = string.Format("{{\"keep_network_db\": {0}, \"keep_log\": {1}}}", m_FactoryDefault_ResetNetSet, m_FactoryDefault_RetsetStatic);
+                    string http_sendBuffer = string.Format("{{\"keep_network_db\": {0}, \"keep_log\": {1}}}", m_FactoryDefault_KeepNetworkDB, m_FactoryDefault_KeepLog);
 
                     // On failure, result holds the text to show. Either way the row is marked
                     // done, so a failed device still counts toward enabling Confirm.
