@@ -20,7 +20,7 @@ namespace DeviceManager.View
     public partial class AiBoxSetUpView : UserControl
     {
         MainWindow mainWindow;
-        List<LicenseModel> arrDeviceInfo = new List<LicenseModel>();
+        List<LicenseModel> arrLicenseInfo = new List<LicenseModel>();
 
         private string fileName;
         private string fileFullName;
@@ -51,7 +51,7 @@ namespace DeviceManager.View
         /// </summary>
         public void SetSelectedDevice(LIST_DEVICEINFO selectedDeviceinfo)
         {
-            arrDeviceInfo.Clear();
+            arrLicenseInfo.Clear();
             LV_LicenseList.Items.Refresh();
             if (selectedDeviceinfo == null)
             {
@@ -88,14 +88,14 @@ namespace DeviceManager.View
 
             try
             {
-                arrDeviceInfo = PasingLicense(strRecvBuffer);
+                arrLicenseInfo = PasingLicense(strRecvBuffer);
             }
             catch (Exception e)
             {
                 mainWindow.LogView(LOGLEVEL.ERROR, "License", m_selectedDeviceinfo.IPADDR, e.Message);
                 return;
             }
-            LV_LicenseList.ItemsSource = arrDeviceInfo;
+            LV_LicenseList.ItemsSource = arrLicenseInfo;
         }
 
         /// <summary>
@@ -147,7 +147,7 @@ namespace DeviceManager.View
                 fileFullName = ofd.FileName;
             }
 
-            Tb_systemDBFile.Text = fileFullName;
+            Tb_LicenseFile.Text = fileFullName;
             LoadList(fileFullName);
 
         }
